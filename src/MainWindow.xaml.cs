@@ -122,12 +122,11 @@ public partial class MainWindow : System.Windows.Window
             this.RequireCleanCheckBox.IsChecked == true,
             target);
 
-        // The Android output folder is not set here, so this save does not carry the value loaded
-        // into its box.
         var settings = new BuildSettings
         {
             ClientRepository = request.ClientRepository,
             ServerRepository = request.ServerRepository,
+            AndroidOutputDirectory = request.AndroidOutputDirectory,
             Version = request.Version,
             RequireCleanRepositories = request.RequireCleanRepositories
         };
