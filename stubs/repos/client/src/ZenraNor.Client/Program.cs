@@ -1,0 +1,2 @@
+// Stand-in sample program (stubs/repos).
+System.Console.WriteLine("ZenraNor Client");
