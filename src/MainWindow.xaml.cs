@@ -10,7 +10,7 @@ using System.Windows;
 using ZenraNor.InstallerBuilder.Services;
 using Microsoft.Win32;
 
-public partial class MainWindow : System.Windows.Window
+public partial class MainWindow : Window
 {
     /// <summary>
     /// Raises its log and status events from whatever thread runs the build, so every handler below
