@@ -226,7 +226,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void RefreshSigningStatus()
     {
-        var windows = !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("ZENRANOR_CODESIGN_THUMBPRINT"));
+        var codeSigningConfigured = !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("ZENRANOR_CODESIGN_THUMBPRINT"));
         // Both key and key id are required; either alone counts as not configured.
         var releaseManifestConfigured = !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("ZENRANOR_RELEASE_SIGNING_PRIVATE_KEY"))
             && !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("ZENRANOR_RELEASE_SIGNING_KEY_ID"));
@@ -241,7 +241,7 @@ public partial class MainWindow : Window
 
         this.SigningStatusTextBlock.Text =
             $"Android: {(androidRelease ? "Release-Signierung konfiguriert" : "Entwicklungssignatur")} · " +
-            $"Codesigning: {(windows ? "konfiguriert" : "nicht konfiguriert")} · " +
+            $"Codesigning: {(codeSigningConfigured ? "konfiguriert" : "nicht konfiguriert")} · " +
             $"Client-Releasesignatur: {(releaseManifestConfigured ? "konfiguriert" : "nicht konfiguriert")} · " +
             "Fehlende Signaturen erzeugen ausschließlich Entwicklungsbuilds.";
     }
